@@ -200,6 +200,6 @@ namespace Zalvarex.Desktop
     {
         internal const string Id = "ConstructionERP";
         internal const string Name = "BriteVan";
-        internal const string Url = "https://portal.example/";
+        internal static readonly string Url = Environment.GetEnvironmentVariable("BRITEVAN_URL") ?? "https://portal.example/";
     }
 }
