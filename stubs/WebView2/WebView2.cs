@@ -84,6 +84,8 @@ namespace Microsoft.Web.WebView2.Core
             if (starting.Cancel) return;
             var completed = new CoreWebView2NavigationCompletedEventArgs();
             string html = await Task.Run(() => Load(uri, completed));
+            // A control disposed meanwhile, with its window closed, raises nothing more.
+            if (view.IsDisposed) return;
             completed.IsSuccess = html != null;
             if (completed.IsSuccess)
             {
