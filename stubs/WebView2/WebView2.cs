@@ -120,10 +120,11 @@ namespace Microsoft.Web.WebView2.Core
         private void Show(string uri, string html)
         {
             while (view.Controls.Count > 0) view.Controls[0].Dispose();
+            var page = new Uri(uri);
             foreach (Match a in Regex.Matches(html, "<a\\s([^>]*)>(.*?)</a>", RegexOptions.IgnoreCase | RegexOptions.Singleline))
             {
                 string href = Attribute(a.Groups[1].Value, "href");
-                if (href == null || !Uri.TryCreate(new Uri(uri), href, out Uri target)) continue;
+                if (href == null || !Uri.TryCreate(page, href, out Uri target)) continue;
                 bool newWindow = Attribute(a.Groups[1].Value, "target") == "_blank";
                 var link = new LinkLabel { AutoSize = true, Text = WebUtility.HtmlDecode(Regex.Replace(a.Groups[2].Value, "<[^>]*>", "")).Trim() };
                 link.LinkClicked += (sender, e) =>
