@@ -107,8 +107,8 @@ namespace Zalvarex.Desktop
 
         private bool SameOrigin(Uri target)
         {
-            // Scheme, host and port must all match; the host comparison ignores case, so an http
-            // page on the same host is still treated as external.
+            // Scheme, host and port must all match, the host in any case, so an http page on the
+            // same host is still treated as external.
             return target.Scheme == "https" && target.Host.Equals(home.Host, StringComparison.OrdinalIgnoreCase) && target.Port == home.Port;
         }
 
